@@ -1,0 +1,9 @@
+using System.Windows;
+
+namespace jalleZo
+{
+    public partial class App : Application
+    {
+    }
+
+}
