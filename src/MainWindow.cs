@@ -139,24 +139,25 @@ namespace jalleZo
         }
 
         /// <summary>
-        /// Any "_" followed by two digits marks a picture as part of a series, so it is left out of
-        /// the single list. For example, "lamp_00" and "lamp_05" are both excluded.
+        /// A "_" followed by two digits at the end of the name marks a picture as part of a series,
+        /// so it is left out of the single list. For example, "lamp_00" and "lamp_05" are both
+        /// excluded.
         /// </summary>
         private static bool isSingleImage(string fileName)
         {
             var filename = Path.GetFileNameWithoutExtension(fileName);
-            Regex numberChecker = new Regex(@"(_[0-9][0-9])");
+            Regex numberChecker = new Regex(@"(_[0-9][0-9])$");
             return !numberChecker.IsMatch(filename);
         }
 
         /// <summary>
-        /// Only the "_00" file of a series starts an entry. The other numbers are found later by
-        /// probing the disk.
+        /// Only the "_00" file of a series, with "_00" at the end of the name, starts an entry. The
+        /// other numbers are found later by probing the disk.
         /// </summary>
         private static bool isMultiImageBase(string fileName)
         {
             var filename = Path.GetFileNameWithoutExtension(fileName);
-            Regex numberChecker = new Regex(@"(_00)");
+            Regex numberChecker = new Regex(@"(_00)$");
             return numberChecker.IsMatch(filename);
         }
         public List<string> singleImageNames = new List<string>();
