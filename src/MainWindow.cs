@@ -55,9 +55,9 @@ namespace jalleZo
             bgFile.AppendChild(vgRoot);
             // The declaration is inserted before the root so it serializes first. InnerXml then
             // writes it out at the head of the file.
-            var encoding = bgFile.CreateXmlDeclaration("1.0", null, null);
-            encoding.Encoding = "UTF-8";
-            bgFile.InsertBefore(encoding, vgRoot);
+            var declaration = bgFile.CreateXmlDeclaration("1.0", null, null);
+            declaration.Encoding = "UTF-8";
+            bgFile.InsertBefore(declaration, vgRoot);
         }
 
         /// <summary>
@@ -131,11 +131,11 @@ namespace jalleZo
         public bool dtoolsValid = false;
         private static bool isImage(string fileName)
         {
-            var extension = fileName.ToLower();
-            return extension.EndsWith(".png") ||
-                    extension.EndsWith(".jpg") ||
-                    extension.EndsWith(".bmp") ||
-                    extension.EndsWith(".gif");
+            var lowerName = fileName.ToLower();
+            return lowerName.EndsWith(".png") ||
+                    lowerName.EndsWith(".jpg") ||
+                    lowerName.EndsWith(".bmp") ||
+                    lowerName.EndsWith(".gif");
         }
 
         /// <summary>
@@ -145,9 +145,9 @@ namespace jalleZo
         /// </summary>
         private static bool isSingleImage(string fileName)
         {
-            var filename = Path.GetFileNameWithoutExtension(fileName);
+            var name = Path.GetFileNameWithoutExtension(fileName);
             Regex numberChecker = new Regex(@"(_[0-9][0-9])$");
-            return !numberChecker.IsMatch(filename);
+            return !numberChecker.IsMatch(name);
         }
 
         /// <summary>
@@ -156,9 +156,9 @@ namespace jalleZo
         /// </summary>
         private static bool isMultiImageBase(string fileName)
         {
-            var filename = Path.GetFileNameWithoutExtension(fileName);
+            var name = Path.GetFileNameWithoutExtension(fileName);
             Regex numberChecker = new Regex(@"(_00)$");
-            return numberChecker.IsMatch(filename);
+            return numberChecker.IsMatch(name);
         }
         public List<string> singleImageNames = new List<string>();
         private List<MultiPictureSource> multiImages = new List<MultiPictureSource>();
@@ -343,24 +343,24 @@ namespace jalleZo
 
                     singleImageNames = singleImageNames.FindAll(isSingleImage);
 
-                    List<string> temp = new List<string> { };
+                    List<string> allFiles = new List<string> { };
 
-                    temp.AddRange(Directory.GetFiles(folder));
+                    allFiles.AddRange(Directory.GetFiles(folder));
 
-                    var tmpList = temp.FindAll(isImage).FindAll(isMultiImageBase);
-                    foreach (var l in tmpList)
+                    var seriesStarts = allFiles.FindAll(isImage).FindAll(isMultiImageBase);
+                    foreach (var seriesStart in seriesStarts)
                     {
-                        MultiPictureSource mps = new MultiPictureSource();
-                        mps.pictureExtension = Path.GetExtension(l);
-                        mps.pictureFolder = Path.GetDirectoryName(l);
+                        MultiPictureSource source = new MultiPictureSource();
+                        source.pictureExtension = Path.GetExtension(seriesStart);
+                        source.pictureFolder = Path.GetDirectoryName(seriesStart);
 
-                        mps.pictureFolder = Path.GetDirectoryName(l);
-                        var pbn = Path.GetFileNameWithoutExtension(l);
+                        source.pictureFolder = Path.GetDirectoryName(seriesStart);
+                        var firstPictureName = Path.GetFileNameWithoutExtension(seriesStart);
                         // The last three characters are dropped to remove the "_00" suffix. For
                         // example, "lamp_00" gives the base name "lamp".
-                        mps.pictureBaseName = pbn.Substring(0, pbn.Length - 3);
+                        source.pictureBaseName = firstPictureName.Substring(0, firstPictureName.Length - 3);
 
-                        multiImages.Add(mps);
+                        multiImages.Add(source);
 
                     }
                 }
