@@ -122,7 +122,7 @@ namespace jalleZo
                 Directory.CreateDirectory(path);
             }
 
-            File.WriteAllText(path + bgName, bgFile.InnerXml.ToString());
+            File.WriteAllText(path + bgName, bgFile.InnerXml);
 
         }
     }
@@ -265,7 +265,7 @@ namespace jalleZo
 
                     // This counts library entries, not files. A series of five pictures counts as
                     // one.
-                    MessageBox.Show("Es wurden " + (singleImageNames.Count + multiImages.Count).ToString() + " Bilder erfolgreich in Ordner " + DtoolsImageFolderName.Text + " angelegt.", "Bilder erfolgreich generiert", MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show("Es wurden " + numberOfPictures.ToString() + " Bilder erfolgreich in Ordner " + DtoolsImageFolderName.Text + " angelegt.", "Bilder erfolgreich generiert", MessageBoxButton.OK, MessageBoxImage.Information);
                     return;
                 }
 
@@ -313,7 +313,7 @@ namespace jalleZo
             {
                 for(int j = 9; j>= 0; j--)
                 {
-                    if(Directory.Exists(@"C:\Kinco\Kinco DTools V3." + i.ToString() + "." + j.ToString() + "\\" + "\\bg_vg_lib\\"))
+                    if(Directory.Exists(@"C:\Kinco\Kinco DTools V3." + i.ToString() + "." + j.ToString() + "\\" + KincoBG.dtoolsImageLibRootFolder))
                     {
                         return @"C:\Kinco\Kinco DTools V3."+i.ToString()+"."+j.ToString();
                     }
@@ -343,9 +343,7 @@ namespace jalleZo
 
                     singleImageNames = singleImageNames.FindAll(isSingleImage);
 
-                    List<string> allFiles = new List<string> { };
-
-                    allFiles.AddRange(Directory.GetFiles(folder));
+                    List<string> allFiles = new List<string>(Directory.GetFiles(folder));
 
                     var seriesStarts = allFiles.FindAll(isImage).FindAll(isMultiImageBase);
                     foreach (var seriesStart in seriesStarts)
@@ -354,7 +352,6 @@ namespace jalleZo
                         source.pictureExtension = Path.GetExtension(seriesStart);
                         source.pictureFolder = Path.GetDirectoryName(seriesStart);
 
-                        source.pictureFolder = Path.GetDirectoryName(seriesStart);
                         var firstPictureName = Path.GetFileNameWithoutExtension(seriesStart);
                         // The last three characters are dropped to remove the "_00" suffix. For
                         // example, "lamp_00" gives the base name "lamp".
@@ -371,9 +368,7 @@ namespace jalleZo
 
         private void SourceFolder_TextChanged(object sender, TextChangedEventArgs e)
         {
-            var tb = (TextBox)sender;
-            var folder = tb.Text;
-            GeneratePictureStrings(folder);
+            GeneratePictureStrings(((TextBox)sender).Text);
         }
     }
 
